@@ -1,0 +1,7 @@
+namespace Common.Log
+{
+    public interface ILogWriter
+    {
+        void WriteLogInfo(MsgInfo msg);
+    }
+}

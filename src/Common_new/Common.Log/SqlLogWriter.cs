@@ -1,0 +1,9 @@
+namespace Common.Log
+{
+    public class SqlLogWriter : ILogWriter
+    {
+        public void WriteLogInfo(MsgInfo msg)
+        {
+        }
+    }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.Text;
+namespace Common.Log
+{
+    public class TxtLogWriter : ILogWriter
+    {
+        private string mLogFile; //日志文件夹和前缀
+        public TxtLogWriter()
+        {
+        }
+        private void VtLog(string text, ErrLevel err)
+        {
+            using (FileStream fstream = new FileStream(mLogFile +"_"+err.ToString()+".log" , FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+            {
+                using (StreamWriter m_streamWriter = new StreamWriter(fstream, Encoding.UTF8))
+                {
+                    m_streamWriter.Write(text + " " + DateTime.Now.ToString("[yyyy-MM-dd HH:mm:ss.fff] ") + "\r\n");
+                    m_streamWriter.Close();
+                }
+                fstream.Close();
+            }
+        }
+        public void WriteLogInfo(MsgInfo model)
+        {
+            string path = LogHelper.LogRootPath + "\\Log\\" + System.DateTime.Now.Year.ToString() + "\\" + System.DateTime.Now.Month.ToString() + "\\" + System.DateTime.Now.ToString("yyyyMMdd");
+            if((int)model.FileNamePath != 0)
+            {
+                path +=  ('\\' + model.FileNamePath.ToString());
+            }
+            else
+                mLogFile = model.ErrLevel.ToString();
+            if (!Directory.Exists(path))
+            {
+                Directory.CreateDirectory(path);
+            }
+            mLogFile = path + ('\\' + mLogFile); 
+            switch (model.ErrLevel)
+            {
+                case ErrLevel.Info:
+                    VtLog("[INFO] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                    break;
+                case ErrLevel.Debug:
+                    VtLog("[DEBUG] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                    break;
+                case ErrLevel.Warn:
+                    VtLog("[WARN] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                    break;
+                case ErrLevel.Error:
+                    VtLog("[ERROR] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                    break;
+                case ErrLevel.Status:
+                    VtLog("[STATUS] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                    break;
+                case ErrLevel.Test:
+                    VtLog("[Test] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                    break;
+                default:
+                    throw new ArgumentOutOfRangeException();
+            }
+            mLogFile = "";
+        }
+    }
+}
