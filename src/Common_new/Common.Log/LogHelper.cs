@@ -90,7 +90,7 @@ namespace Common.Log
                     if (i == 1)
                     {
                         //把日志记录在发布环境地址
-                        LogRootPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\NovaStar\CabinetTool";
+                        LogRootPath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "NovaStar", "CabinetTool");
                     }
                 }
             }
@@ -105,18 +105,18 @@ namespace Common.Log
                 }
             }
 
-            string[] folderNames = GetFilePath(LogRootPath + "\\Log");
+            string[] folderNames = GetFilePath(Path.Combine(LogRootPath, "Log"));
             DateTime nowDay = System.DateTime.Now.Date;
             if (folderNames != null)
             {
                 for (var i = 0; i < folderNames.Length; i++)
                 {
-                    string[] yearNames = GetFilePath(LogRootPath + "\\Log\\" + folderNames[i]);
+                    string[] yearNames = GetFilePath(Path.Combine(LogRootPath, "Log", folderNames[i]));
                     if (yearNames != null)
                     {
                         for (var j = 0; j < yearNames.Length; j++)
                         {
-                            string[] dayNames = GetFilePath(LogRootPath + "\\Log\\" + folderNames[i] + "\\" + yearNames[j]);
+                            string[] dayNames = GetFilePath(Path.Combine(LogRootPath, "Log", folderNames[i], yearNames[j]));
                             if (dayNames != null)
                             {
                                 for (var t = 0; t < dayNames.Length; t++)
@@ -125,7 +125,7 @@ namespace Common.Log
                                     if (DateTime.TryParseExact(dayNames[t], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out day)
                                         && (nowDay - day).TotalDays > LogSaveTime)
                                     {
-                                        Directory.Delete(LogRootPath + "\\Log\\" + folderNames[i] + "\\" + yearNames[j] + "\\" + dayNames[t], true);
+                                        Directory.Delete(Path.Combine(LogRootPath, "Log", folderNames[i], yearNames[j], dayNames[t]), true);
                                     }
                                 }
                             }

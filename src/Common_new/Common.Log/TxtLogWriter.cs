@@ -23,10 +23,10 @@ namespace Common.Log
         }
         public void WriteLogInfo(MsgInfo model)
         {
-            string path = LogHelper.LogRootPath + "\\Log\\" + System.DateTime.Now.Year.ToString() + "\\" + System.DateTime.Now.Month.ToString() + "\\" + System.DateTime.Now.ToString("yyyyMMdd");
+            string path = Path.Combine(LogHelper.LogRootPath, "Log", System.DateTime.Now.Year.ToString(), System.DateTime.Now.Month.ToString(), System.DateTime.Now.ToString("yyyyMMdd"));
             if((int)model.FileNamePath != 0)
             {
-                path +=  ('\\' + model.FileNamePath.ToString());
+                path +=  (Path.DirectorySeparatorChar + model.FileNamePath.ToString());
             }
             else
                 mLogFile = model.ErrLevel.ToString();
@@ -34,7 +34,7 @@ namespace Common.Log
             {
                 Directory.CreateDirectory(path);
             }
-            mLogFile = path + ('\\' + mLogFile); 
+            mLogFile = path + (Path.DirectorySeparatorChar + mLogFile); 
             switch (model.ErrLevel)
             {
                 case ErrLevel.Info:
