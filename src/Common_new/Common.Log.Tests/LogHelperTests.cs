@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Microsoft.Data.Sqlite;
 using Xunit;
 namespace Common.Log.Tests
 {
@@ -35,16 +37,58 @@ namespace Common.Log.Tests
         }
 
         /// <summary>
-        /// 等待后台线程写入，最多 10 秒
+        /// 等待后台线程写入，最多 10 秒（数据库表尚未建立时继续等待）
         /// </summary>
         private static bool WaitFor(Func<bool> written)
         {
             for (int i = 0; i < 500; i++)
             {
-                if (written()) return true;
+                try
+                {
+                    if (written()) return true;
+                }
+                catch (SqliteException)
+                {
+                }
                 Thread.Sleep(20);
             }
             return false;
+        }
+
+        /// <summary>
+        /// 再次运行 InitAppConfig，读取 testhost.dll.config（LogRootPath=1 时日志在应用数据文件夹下）
+        /// </summary>
+        private static void InitAppConfig()
+        {
+            typeof(LogHelper).GetMethod("InitAppConfig", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        }
+
+        /// <summary>
+        /// 应用数据文件夹指向新的临时文件夹（Linux 上由 XDG_CONFIG_HOME 决定）
+        /// </summary>
+        private static void UseNewAppDataFolder()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewFolder());
+        }
+
+        /// <summary>
+        /// 读取 LogHelper.LogSqlConnection 数据库中内容为 content 的行，字段以 | 分隔
+        /// </summary>
+        private static List<string> ReadRows(string content)
+        {
+            using (SqliteConnection connection = new SqliteConnection(LogHelper.LogSqlConnection))
+            {
+                connection.Open();
+                SqliteCommand command = connection.CreateCommand();
+                command.CommandText = "SELECT ifnull(Caption, '') || '|' || Content || '|' || ErrLevel || '|' || AddTime || '|' || FileNamePath FROM Log WHERE Content = @Content";
+                command.Parameters.AddWithValue("@Content", content);
+                List<string> rows = new List<string>();
+                using (SqliteDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read()) rows.Add(reader.GetString(0));
+                }
+                return rows;
+            }
         }
 
         [Fact]
@@ -88,23 +132,50 @@ namespace Common.Log.Tests
         [Fact]
         public void StartDeletesDayFoldersOlderThanLogSaveTime()
         {
-            string root = NewFolder();
-            string today = DayFolder(root, DateTime.Now);
-            string kept = DayFolder(root, DateTime.Now.AddDays(-7));
-            string old = DayFolder(root, DateTime.Now.AddDays(-8));
+            UseNewAppDataFolder();
+            InitAppConfig();
+            string today = DayFolder(LogHelper.LogRootPath, DateTime.Now);
+            string kept = DayFolder(LogHelper.LogRootPath, DateTime.Now.AddDays(-LogHelper.LogSaveTime));
+            string old = DayFolder(LogHelper.LogRootPath, DateTime.Now.AddDays(-LogHelper.LogSaveTime - 1));
             string notADay = Path.Combine(Path.GetDirectoryName(old), "notes");
             foreach (string folder in new[] { today, kept, old, notADay })
             {
                 Directory.CreateDirectory(folder);
             }
-            LogHelper.LogRootPath = root;
-            LogHelper.LogSaveTime = 7;
-            typeof(LogHelper).GetMethod("InitAppConfig", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            InitAppConfig();
 
             Assert.False(Directory.Exists(old));
             Assert.True(Directory.Exists(kept));
             Assert.True(Directory.Exists(today));
             Assert.True(Directory.Exists(notADay));
+        }
+
+        [Fact]
+        public void InitAppConfigReadsTheAppSettings()
+        {
+            UseNewAppDataFolder();
+            InitAppConfig();
+            Assert.Equal("Warn", LogHelper.AllowLog);
+            Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NovaStar", "CabinetTool"), LogHelper.LogRootPath);
+            Assert.Equal(30, LogHelper.LogSaveTime);
+
+            string content = Guid.NewGuid().ToString();
+            LogHelper.WriteLog(new MsgInfo() { ErrLevel = ErrLevel.Warn, Caption = "config", Content = content });
+            Assert.True(WaitFor(() => ReadRows(content).Count == 1));
+        }
+
+        [Fact]
+        public void SqlLogWriterAddsOneRowPerMessage()
+        {
+            LogHelper.LogSqlConnection = "Data Source=" + Path.Combine(NewFolder(), "Log.db");
+            string content = Guid.NewGuid().ToString();
+            MsgInfo first = new MsgInfo() { ErrLevel = ErrLevel.Info, FileNamePath = PathEnum.ImageQuality, Caption = "first", Content = content };
+            SqlLogWriter writer = new SqlLogWriter();
+            writer.WriteLogInfo(first);
+            Assert.Equal(new[] { "first|" + content + "|Info|" + first.AddTime + "|ImageQuality" }, ReadRows(content));
+
+            writer.WriteLogInfo(new MsgInfo() { Content = content });
+            Assert.Equal(2, ReadRows(content).Count);
         }
 
         [Fact]

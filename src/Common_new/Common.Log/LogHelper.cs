@@ -31,6 +31,10 @@ namespace Common.Log
         /// 日志保存时间，单位天
         /// </summary>
         public static int LogSaveTime;
+        /// <summary>
+        /// 数据库日志连接字符串，为空时不写数据库
+        /// </summary>
+        public static string LogSqlConnection;
         static LogHelper()
         {
             srExceptionStringQueue = new Queue<MsgInfo>();
@@ -43,6 +47,7 @@ namespace Common.Log
                 srLogWriters.Add(new TxtLogWriter());
                 //InitAppConfig-从配置文件读取 日志记录发布环境地址
                 InitAppConfig();
+                if (!string.IsNullOrEmpty(LogSqlConnection)) srLogWriters.Add(new SqlLogWriter());
                 ThreadPool.QueueUserWorkItem(state =>
                 {
                     MsgInfo msg = null;
@@ -75,6 +80,7 @@ namespace Common.Log
         /// AllowLog 允许日志记录or不允许日志记录
         /// LogRootPath 日志地址日志
         /// LogSaveTime 日志保存时间
+        /// LogSqlConnection 数据库日志连接字符串
         /// </summary>
         static void InitAppConfig()
         {
@@ -104,6 +110,9 @@ namespace Common.Log
                     LogSaveTime = i;
                 }
             }
+
+            string logSqlConnection = ConfigurationManager.AppSettings["LogSqlConnection"];
+            if (!string.IsNullOrEmpty(logSqlConnection)) LogSqlConnection = logSqlConnection;
 
             string[] folderNames = GetFilePath(Path.Combine(LogRootPath, "Log"));
             DateTime nowDay = System.DateTime.Now.Date;
