@@ -24,7 +24,7 @@ namespace Common.Log.Tests
         }
 
         /// <summary>
-        /// 今天的日志文件夹：&lt;root&gt;/Log/&lt;yyyy&gt;/&lt;M&gt;/&lt;yyyyMMdd&gt;
+        /// day 那天的日志文件夹：&lt;root&gt;/Log/&lt;yyyy&gt;/&lt;M&gt;/&lt;yyyyMMdd&gt;
         /// </summary>
         private static string DayFolder(string root, DateTime day)
         {
