@@ -106,6 +106,16 @@ namespace Common.Log.Tests
             Assert.True(WaitFor(() => ReadLines(warnFile).Length > 0));
             Assert.StartsWith("[WARN] " + warn.AddTime + " => Gamma step 2 late [", Assert.Single(ReadLines(warnFile)));
             Assert.StartsWith("[INFO] " + info.AddTime + " => Gamma step 1 done [", Assert.Single(ReadLines(Path.Combine(day, "Info_Info.log"))));
+
+            //文件被占用时这条日志写不进去，后台线程继续写后面的日志
+            string hotFile = Path.Combine(day, "HotTemp", "_Warn.log");
+            using (new FileStream(warnFile, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                LogHelper.WriteLog(warn);
+                LogHelper.WriteLog(new MsgInfo() { ErrLevel = ErrLevel.Warn, FileNamePath = PathEnum.HotTemp, Caption = "Hot", Content = "after lock" });
+                Assert.True(WaitFor(() => ReadLines(hotFile).Length > 0));
+            }
+            Assert.Single(ReadLines(warnFile));
         }
 
         [Fact]

@@ -46,7 +46,15 @@ namespace Common.Log
             {
                 srLogWriters.Add(new TxtLogWriter());
                 //InitAppConfig-从配置文件读取 日志记录发布环境地址
-                InitAppConfig();
+                try
+                {
+                    InitAppConfig();
+                }
+                catch (Exception)
+                {
+                    //配置读取或旧日志删除出错时仍启动后台写入线程
+                    WriteLog(new MsgInfo() { Content = "日志初始化错误。" });
+                }
                 if (!string.IsNullOrEmpty(LogSqlConnection)) srLogWriters.Add(new SqlLogWriter());
                 ThreadPool.QueueUserWorkItem(state =>
                 {
@@ -62,7 +70,14 @@ namespace Common.Log
                             if (msg == null) continue;
                             foreach (var item in srLogWriters)
                             {
-                                item.WriteLogInfo(msg);
+                                //一个写入器出错（如文件被占用）只丢这一条，不影响其他写入器和后续日志
+                                try
+                                {
+                                    item.WriteLogInfo(msg);
+                                }
+                                catch (Exception)
+                                {
+                                }
                             }
                             msg = null;
                         }

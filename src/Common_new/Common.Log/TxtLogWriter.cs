@@ -27,6 +27,7 @@ namespace Common.Log
             if((int)model.FileNamePath != 0)
             {
                 path +=  (Path.DirectorySeparatorChar + model.FileNamePath.ToString());
+                mLogFile = "";
             }
             else
                 mLogFile = model.ErrLevel.ToString();
