@@ -129,18 +129,18 @@ namespace Common.Log
             string logSqlConnection = ConfigurationManager.AppSettings["LogSqlConnection"];
             if (!string.IsNullOrEmpty(logSqlConnection)) LogSqlConnection = logSqlConnection;
 
-            string[] folderNames = GetFilePath(Path.Combine(LogRootPath, "Log"));
+            string[] yearNames = GetFilePath(Path.Combine(LogRootPath, "Log"));
             DateTime nowDay = System.DateTime.Now.Date;
-            if (folderNames != null)
+            if (yearNames != null)
             {
-                for (var i = 0; i < folderNames.Length; i++)
+                for (var i = 0; i < yearNames.Length; i++)
                 {
-                    string[] yearNames = GetFilePath(Path.Combine(LogRootPath, "Log", folderNames[i]));
-                    if (yearNames != null)
+                    string[] monthNames = GetFilePath(Path.Combine(LogRootPath, "Log", yearNames[i]));
+                    if (monthNames != null)
                     {
-                        for (var j = 0; j < yearNames.Length; j++)
+                        for (var j = 0; j < monthNames.Length; j++)
                         {
-                            string[] dayNames = GetFilePath(Path.Combine(LogRootPath, "Log", folderNames[i], yearNames[j]));
+                            string[] dayNames = GetFilePath(Path.Combine(LogRootPath, "Log", yearNames[i], monthNames[j]));
                             if (dayNames != null)
                             {
                                 for (var t = 0; t < dayNames.Length; t++)
@@ -149,7 +149,7 @@ namespace Common.Log
                                     if (DateTime.TryParseExact(dayNames[t], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out day)
                                         && (nowDay - day).TotalDays > LogSaveTime)
                                     {
-                                        Directory.Delete(Path.Combine(LogRootPath, "Log", folderNames[i], yearNames[j], dayNames[t]), true);
+                                        Directory.Delete(Path.Combine(LogRootPath, "Log", yearNames[i], monthNames[j], dayNames[t]), true);
                                     }
                                 }
                             }
