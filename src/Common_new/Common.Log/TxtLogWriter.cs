@@ -24,7 +24,7 @@ namespace Common.Log
         public void WriteLogInfo(MsgInfo model)
         {
             string path = Path.Combine(LogHelper.LogRootPath, "Log", System.DateTime.Now.Year.ToString(), System.DateTime.Now.Month.ToString(), System.DateTime.Now.ToString("yyyyMMdd"));
-            if((int)model.FileNamePath != 0)
+            if(model.FileNamePath != PathEnum.Unknown)
             {
                 path +=  (Path.DirectorySeparatorChar + model.FileNamePath.ToString());
                 mLogFile = "";
