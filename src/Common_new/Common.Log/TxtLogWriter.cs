@@ -9,7 +9,7 @@ namespace Common.Log
         public TxtLogWriter()
         {
         }
-        private void VtLog(string text, ErrLevel err)
+        private void AppendLine(string text, ErrLevel err)
         {
             using (FileStream fstream = new FileStream(mLogFile +"_"+err.ToString()+".log" , FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
             {
@@ -39,22 +39,22 @@ namespace Common.Log
             switch (model.ErrLevel)
             {
                 case ErrLevel.Info:
-                    VtLog("[INFO] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                    AppendLine("[INFO] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
                     break;
                 case ErrLevel.Debug:
-                    VtLog("[DEBUG] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                    AppendLine("[DEBUG] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
                     break;
                 case ErrLevel.Warn:
-                    VtLog("[WARN] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                    AppendLine("[WARN] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
                     break;
                 case ErrLevel.Error:
-                    VtLog("[ERROR] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                    AppendLine("[ERROR] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
                     break;
                 case ErrLevel.Status:
-                    VtLog("[STATUS] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                    AppendLine("[STATUS] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
                     break;
                 case ErrLevel.Test:
-                    VtLog("[Test] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
+                    AppendLine("[Test] " + model.AddTime + " => " + model.Caption + " " + model.Content, model.ErrLevel);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();
