@@ -13,10 +13,10 @@ namespace Common.Log
         {
             using (FileStream fstream = new FileStream(mLogFile +"_"+err.ToString()+".log" , FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
             {
-                using (StreamWriter m_streamWriter = new StreamWriter(fstream, Encoding.UTF8))
+                using (StreamWriter streamWriter = new StreamWriter(fstream, Encoding.UTF8))
                 {
-                    m_streamWriter.Write(text + " " + DateTime.Now.ToString("[yyyy-MM-dd HH:mm:ss.fff] ") + "\r\n");
-                    m_streamWriter.Close();
+                    streamWriter.Write(text + " " + DateTime.Now.ToString("[yyyy-MM-dd HH:mm:ss.fff] ") + "\r\n");
+                    streamWriter.Close();
                 }
                 fstream.Close();
             }
