@@ -12,7 +12,7 @@ namespace Common.Log
         /// <summary>
         /// 日志队列
         /// </summary>
-        private static readonly Queue<MsgInfo> srExceptionStringQueue;
+        private static readonly Queue<MsgInfo> srMsgInfoQueue;
         /// <summary>
         /// 日志写入器
         /// </summary>
@@ -37,7 +37,7 @@ namespace Common.Log
         public static string LogSqlConnection;
         static LogHelper()
         {
-            srExceptionStringQueue = new Queue<MsgInfo>();
+            srMsgInfoQueue = new Queue<MsgInfo>();
             srLogWriters = new List<ILogWriter>();
             LogRootPath = System.IO.Directory.GetCurrentDirectory();
             AllowLog = "all";
@@ -61,11 +61,11 @@ namespace Common.Log
                     MsgInfo msg = null;
                     while (true)
                     {
-                        if (srExceptionStringQueue.Count > 0)
+                        if (srMsgInfoQueue.Count > 0)
                         {
-                            lock (srExceptionStringQueue)
+                            lock (srMsgInfoQueue)
                             {
-                                msg = srExceptionStringQueue.Dequeue();
+                                msg = srMsgInfoQueue.Dequeue();
                             }
                             if (msg == null) continue;
                             foreach (var item in srLogWriters)
@@ -168,9 +168,9 @@ namespace Common.Log
             if (AllowLog.ToLower() == "no") return;
             if (exceptionTxt != null && (AllowLog.ToLower() == "all" || AllowLog.ToLower() == exceptionTxt.ErrLevel.ToString().ToLower()))
             {
-                lock (srExceptionStringQueue)
+                lock (srMsgInfoQueue)
                 {
-                    srExceptionStringQueue.Enqueue(exceptionTxt);
+                    srMsgInfoQueue.Enqueue(exceptionTxt);
                 }
             }
         }
